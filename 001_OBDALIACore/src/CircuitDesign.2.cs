@@ -11,8 +11,7 @@ namespace OBDALIA.Core
     /// resolved against a <see cref="ComponentLibrary"/> when needed.  A design
     /// that references a type the library does not hold is still a valid design.
     /// </summary>
-    [System.Serializable]
-    public class CircuitDesign
+    public partial class CircuitDesign
     {
         public string Id;
         public string Name;

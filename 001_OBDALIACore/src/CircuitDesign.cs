@@ -9,13 +9,10 @@ namespace OBDALIA.Core
     /// rendering or simulation; the compiler turns it into an engine-agnostic circuit.
     /// </summary>
     [Serializable]
-    public class CircuitDesign
+    public partial class CircuitDesign
     {
         /// <summary>Next id to hand out to a placed component.</summary>
         public int NextComponentId;
-
-        public List<PlacedComponent> Components = new List<PlacedComponent>();
-        public List<Wire> Wires = new List<Wire>();
     }
 
     /// <summary>One instance of a component dropped in the sandbox.</summary>
@@ -84,6 +81,55 @@ namespace OBDALIA.Core
         {
             A = a;
             B = b;
+        }
+    }
+
+    /// <summary>
+    /// One end of a wire: a pin of a placed component, named by the component's id, the pin's
+    /// index and its side. Compared by value, because designs, the compiler and the view use it
+    /// as a dictionary key.
+    /// </summary>
+    [Serializable]
+    public struct PinRef : IEquatable<PinRef>
+    {
+        public int ComponentId;
+        public int PinIndex;
+        public bool IsOutput;
+
+        public PinRef(int componentId, int pinIndex, bool isOutput)
+        {
+            ComponentId = componentId;
+            PinIndex = pinIndex;
+            IsOutput = isOutput;
+        }
+
+        public bool Equals(PinRef other)
+        {
+            return ComponentId == other.ComponentId && PinIndex == other.PinIndex && IsOutput == other.IsOutput;
+        }
+
+        public override bool Equals(object obj)
+        {
+            return obj is PinRef other && Equals(other);
+        }
+
+        public override int GetHashCode()
+        {
+            return HashCode.Combine(ComponentId, PinIndex, IsOutput);
+        }
+    }
+
+    /// <summary>A cell of the board grid, such as a bend point of a drawn wire.</summary>
+    [Serializable]
+    public struct GridPoint
+    {
+        public int X;
+        public int Y;
+
+        public GridPoint(int x, int y)
+        {
+            X = x;
+            Y = y;
         }
     }
 }
