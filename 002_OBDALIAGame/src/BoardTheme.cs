@@ -86,7 +86,7 @@ namespace OBDALIA.Game
         public static Color PinIdleOut => _current.PinIdleOut;
 
         /// <summary>Teinte du corps d'une entrée.</summary>
-        public static Color InputGreen => _current.BodyTints[PrimitiveKind.Input];
+        public static Color InputGreen => _current.BodyTints[PrimitiveKind.InputPort];
         /// <summary>
         /// These properties follow the active palette, so anything drawn through them changes with
         /// it and needs no separate update.
@@ -156,14 +156,9 @@ namespace OBDALIA.Game
                 UiText = Hex("E6EAF2"),
                 BodyTints = new Dictionary<PrimitiveKind, Color>
                 {
-                    [PrimitiveKind.Input] = Hex("1E4034"),
-                    [PrimitiveKind.Output] = Hex("3E2434"),
-                    [PrimitiveKind.Clock] = Hex("4A3A16"),
-                    [PrimitiveKind.Ground] = Hex("232833"),
-                    [PrimitiveKind.Bus8Input] = Hex("1E3350"),
-                    [PrimitiveKind.Bus8Output] = Hex("1E3350"),
-                    [PrimitiveKind.Bus16Input] = Hex("2E2748"),
-                    [PrimitiveKind.Bus16Output] = Hex("2E2748")
+                    [PrimitiveKind.InputPort] = Hex("1E4034"),
+                    [PrimitiveKind.OutputPort] = Hex("3E2434"),
+                    [PrimitiveKind.ConstOff] = Hex("232833")
                 }
             };
             Night = night;

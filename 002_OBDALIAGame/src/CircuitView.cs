@@ -138,7 +138,7 @@ namespace OBDALIA.Game
                 // An invalid compile leaves no simulation. Every method that checks Sim then does
                 // nothing, and signals read as absent.
                 Sim = null;
-                Status = SettleStatus.Settled;
+                Status = SettleStatus.Stable;
             }
 
             RebuildComponents();
@@ -151,7 +151,7 @@ namespace OBDALIA.Game
             foreach (var placed in Design.Components)
             {
                 var type = Library.Resolve(placed.TypeId);
-                if (type != null && type.IsPrimitive && type.Primitive == PrimitiveKind.Input
+                if (type != null && type.IsPrimitive && type.Primitive == PrimitiveKind.InputPort
                     && !string.IsNullOrEmpty(placed.Label))
                 {
                     // Inputs are fed by label, so a lever without a label never reaches the
@@ -268,8 +268,8 @@ namespace OBDALIA.Game
         {
             if (string.IsNullOrEmpty(text)) return 0f;
             int longestLineCharacters = 0;
-            foreach (string line in text.Split('\n'))
-                longestLineCharacters = Mathf.Max(longestLineCharacters, line.Length);
+            foreach (string textLine in text.Split('\n'))
+                longestLineCharacters = Mathf.Max(longestLineCharacters, textLine.Length);
 
             // Without a font the width is estimated from the longest line. "AND" at size 0.22
             // gives 3 × 0.22 × 3.7 ≈ 2.44.
@@ -317,7 +317,7 @@ namespace OBDALIA.Game
             {
                 var kind = GateShapes.KindOf(type);
                 available = GateShapes.BodyEnd(kind, bodyWidth, bodyHeight) - GateShapes.BodyStart(kind, bodyWidth);
-                if (kind == PrimitiveKind.Tapered) available *= TaperedLabelShare;
+                if (kind == PrimitiveKind.Not) available *= TaperedLabelShare;
             }
             // This is 90% of the available length, so a 5-unit body allows 4.5.
             float limit = available * 0.9f;
@@ -345,14 +345,14 @@ namespace OBDALIA.Game
         {
             // Only multi-bit input and output primitives show a live value.
             return type != null && type.IsPrimitive && placed.Width > 1
-                && (type.Primitive == PrimitiveKind.Input || type.Primitive == PrimitiveKind.Output);
+                && (type.Primitive == PrimitiveKind.InputPort || type.Primitive == PrimitiveKind.OutputPort);
         }
 
-        /// <summary>Multi-bit shift registers, not every primitive -- per-bit captions would crowd a 1-bit body.</summary>
+        /// <summary>Multi-bit splitters and makers, not every primitive -- per-bit captions would crowd a 1-bit body.</summary>
         static bool HasBitWeights(ComponentType type, PlacedComponent placed)
         {
             if (type == null || !type.IsPrimitive || placed.Width < 2) return false;
-            return type.Primitive == PrimitiveKind.ShiftLeft || type.Primitive == PrimitiveKind.ShiftRight;
+            return type.Primitive == PrimitiveKind.Splitter || type.Primitive == PrimitiveKind.Maker;
         }
 
         /// <summary>
@@ -360,9 +360,9 @@ namespace OBDALIA.Game
         /// </summary>
         int AppendBitWeights(PlacedComponent placed, ComponentType type, Rect body, int used)
         {
-            // The flag is passed as the outputs argument of PinPosition. The shift-left kind
-            // labels its output pins, the shift-right kind its input pins.
-            bool right = type.Primitive == PrimitiveKind.ShiftLeft;
+            // The flag is passed as the outputs argument of PinPosition. The splitter labels its
+            // output pins, the maker its input pins: the side with one pin per bit.
+            bool right = type.Primitive == PrimitiveKind.Splitter;
             for (int i = 0; i < placed.Width; i++)
             {
                 var pinCentre = ComponentLayout.PinPosition(type, placed, i, right);
@@ -402,7 +402,7 @@ namespace OBDALIA.Game
             if (IsBytePort(type, placed))
             {
                 // An input port drives its net through an output pin.
-                bool output = type.Primitive == PrimitiveKind.Input;
+                bool output = type.Primitive == PrimitiveKind.InputPort;
                 // An input port is read through its output pin 0, an output port through its input
                 // pin 0. When no signal is known, the name is shown alone below.
                 if (TryGetSignal(new PinRef(placed.Id, 0, output), out ulong v))
@@ -420,8 +420,8 @@ namespace OBDALIA.Game
                 return bits <= 1 ? name : name + "\n" + bits + " bits";
             }
 
-            // A weighted shift register already names its bits in the per-bit captions.
-            bool weighted = type.Primitive == PrimitiveKind.ShiftLeft || type.Primitive == PrimitiveKind.ShiftRight;
+            // A weighted splitter or maker already names its bits in the per-bit captions.
+            bool weighted = type.Primitive == PrimitiveKind.Splitter || type.Primitive == PrimitiveKind.Maker;
             // A multi-bit shift register shows only its name, as does a single-bit part of any
             // other kind. Everything else gets its width appended, for example "name\n8 bits", or
             // "name\n1 bit" for a one-bit shift register.
@@ -486,7 +486,7 @@ namespace OBDALIA.Game
         {
             // A lit lever's fill is the signal colour scaled by 0.55 in every channel, alpha
             // included.
-            if (type != null && type.IsPrimitive && type.Primitive == PrimitiveKind.Input
+            if (type != null && type.IsPrimitive && type.Primitive == PrimitiveKind.InputPort
                 && placed.Value != 0) return BoardTheme.SignalOn * TaperedLabelShare;
             return BoardTheme.BodyColor(type);
         }

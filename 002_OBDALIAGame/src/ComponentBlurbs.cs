@@ -29,17 +29,17 @@ namespace OBDALIA.Game
             { PrimitiveKind.Xor,  "Allumée quand ses deux entrées sont différentes." },
             { PrimitiveKind.Xnor, "Allumée quand ses deux entrées sont pareilles." },
 
-            { PrimitiveKind.LevelInput,  "Une entrée du circuit. C'est l'énoncé qui lui donne sa valeur." },
-            { PrimitiveKind.LevelOutput, "Une sortie du circuit. C'est elle que l'énoncé vient vérifier." },
+            { PrimitiveKind.InputPort,  "Une entrée du circuit. C'est l'énoncé qui lui donne sa valeur." },
+            { PrimitiveKind.OutputPort, "Une sortie du circuit. C'est elle que l'énoncé vient vérifier." },
 
-            { PrimitiveKind.ConstantHigh, "Toujours allumée, quoi qu'il arrive." },
-            { PrimitiveKind.ConstantLow,  "Toujours éteinte, quoi qu'il arrive." },
+            { PrimitiveKind.ConstOn,  "Toujours allumée, quoi qu'il arrive." },
+            { PrimitiveKind.ConstOff, "Toujours éteinte, quoi qu'il arrive." },
 
             { PrimitiveKind.Delay, "Répète son entrée, avec un tic de retard." },
-            { PrimitiveKind.Latch, "Retient une valeur et la garde jusqu'à ce qu'on lui en donne une autre." },
+            { PrimitiveKind.Register, "Retient une valeur et la garde jusqu'à ce qu'on lui en donne une autre." },
 
-            { PrimitiveKind.ByteToBits, "Éclate un octet en ses huit bits, du poids faible au poids fort." },
-            { PrimitiveKind.BitsToByte, "Rassemble huit bits en un octet." },
+            { PrimitiveKind.Splitter, "Éclate un octet en ses huit bits, du poids faible au poids fort." },
+            { PrimitiveKind.Maker,    "Rassemble huit bits en un octet." },
 
             { PrimitiveKind.Junction, "Un nœud : il relie plusieurs câbles au même signal." }
         };

@@ -56,8 +56,8 @@ namespace OBDALIA.Game
                 return false;
             }
 
-            return type.Primitive == PrimitiveKind.ByteToBits ||
-                   type.Primitive == PrimitiveKind.BitsToByte;
+            return type.Primitive == PrimitiveKind.Splitter ||
+                   type.Primitive == PrimitiveKind.Maker;
         }
 
         public static bool IsJunction(ComponentType type)

@@ -62,9 +62,9 @@ namespace OBDALIA.Game
             {
                 foreach (LevelDefinition candidate in Catalog)
                 {
-                    // A remembered level that is locked now is skipped in favour of the next open
-                    // one.
-                    if (candidate.Id == _save.CurrentLevelId && IsUnlocked(candidate))
+                    // A remembered level that is locked or solved now is skipped in favour of the
+                    // next open one.
+                    if (candidate.Id == _save.CurrentLevelId && IsUnlocked(candidate) && !IsSolved(candidate))
                     {
                         return candidate;
                     }
@@ -170,8 +170,8 @@ namespace OBDALIA.Game
             var design = new CircuitDesign(level.Id, level.Name);
 
             // Ports on one side stack PortSpacing apart.
-            PlacePorts(design, level.Inputs, ComponentLibrary.IdOf(PrimitiveKind.LevelInput), -16);
-            PlacePorts(design, level.Outputs, ComponentLibrary.IdOf(PrimitiveKind.LevelOutput), PortColumnDistance);
+            PlacePorts(design, level.Inputs, ComponentLibrary.IdOf(PrimitiveKind.InputPort), -16);
+            PlacePorts(design, level.Outputs, ComponentLibrary.IdOf(PrimitiveKind.OutputPort), PortColumnDistance);
 
             return design;
         }
@@ -309,8 +309,8 @@ namespace OBDALIA.Game
                 // bit.
                 return type.MaxPortWidth > 1;
             }
-            return type.Primitive == PrimitiveKind.ByteToBits ||
-                type.Primitive == PrimitiveKind.BitsToByte;
+            return type.Primitive == PrimitiveKind.Splitter ||
+                type.Primitive == PrimitiveKind.Maker;
         }
 
         public string DisplayNameOf(string typeId)
