@@ -12,6 +12,8 @@ namespace OBDALIA.Game
         {
             ForceLandscape();
             Camera cam = SetUpCamera();
+            // Made once the tagged camera exists, since its Awake finds it through Camera.main.
+            new GameObject("Board Grid").AddComponent<BoardGrid>();
 
             BoardCamera rig = cam.GetComponent<BoardCamera>();
             // The scene's camera may already carry a rig; adding a second one would give two
