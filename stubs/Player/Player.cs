@@ -27,28 +27,39 @@ namespace OBDALIA.Player
         /// <summary>Starts the game and plays the commands, then quits.</summary>
         public static void Run(TextReader commands, TextWriter output)
         {
+            Start();
+            string line;
+            while ((line = commands.ReadLine()) != null && Play(line, output))
+            {
+            }
+            Engine.Quit();
+        }
+
+        /// <summary>A fresh engine, the scenes it can build, and the first scene's first frame.</summary>
+        public static void Start()
+        {
             Engine.Reset();
             Engine.AddScene(FirstScene, () => new GameObject("Update Gate").AddComponent<UpdateGate>());
             Engine.AddScene("SampleScene", () => new GameObject("Board").AddComponent<BoardBootstrap>());
             Engine.LoadScene(FirstScene);
             Engine.Frame();
+        }
 
-            string line;
-            while ((line = commands.ReadLine()) != null)
+        /// <summary>Plays one command line; false once it says to quit.</summary>
+        public static bool Play(string line, TextWriter output)
+        {
+            line = line.Trim();
+            if (line == "quit") return false;
+            if (line.Length == 0 || line.StartsWith("#")) return true;
+            try
             {
-                line = line.Trim();
-                if (line.Length == 0 || line.StartsWith("#")) continue;
-                if (line == "quit") break;
-                try
-                {
-                    Play(line.Split(' ', StringSplitOptions.RemoveEmptyEntries), output);
-                }
-                catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException)
-                {
-                    output.WriteLine("? " + line);
-                }
+                Play(line.Split(' ', StringSplitOptions.RemoveEmptyEntries), output);
             }
-            Engine.Quit();
+            catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException)
+            {
+                output.WriteLine("? " + line);
+            }
+            return true;
         }
 
         static float F(string[] words, int index) => float.Parse(words[index], CultureInfo.InvariantCulture);
@@ -118,7 +129,12 @@ namespace OBDALIA.Player
                     Frames(1);
                     break;
                 case "wait":
-                    Seconds(F(w, 1));
+                    // Paced at the frame rate, so a download or a server has the real time too.
+                    for (int i = 0; i < Math.Max(1, (int)Math.Round(F(w, 1) / Engine.FrameSeconds)); i++)
+                    {
+                        Engine.Frame();
+                        System.Threading.Thread.Sleep(TimeSpan.FromSeconds(Engine.FrameSeconds));
+                    }
                     break;
                 case "pause":
                     Engine.Pause(true);

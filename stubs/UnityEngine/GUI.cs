@@ -420,11 +420,14 @@ namespace UnityEngine.StandIn
             Rect abs = new Rect(rect.x + origin.x, rect.y + origin.y, rect.width, rect.height);
             Rect visible = Top.Visible;
             if (abs.xMax <= visible.xMin || abs.xMin >= visible.xMax || abs.yMax <= visible.yMin || abs.yMin >= visible.yMax) return;
+            // The bounds of the four corners, so a turned rect still covers what it drew.
             Vector2 a = GUI.matrix.MultiplyPoint(abs.min), b = GUI.matrix.MultiplyPoint(abs.max);
+            Vector2 c = GUI.matrix.MultiplyPoint(new Vector2(abs.xMin, abs.yMax)), d = GUI.matrix.MultiplyPoint(new Vector2(abs.xMax, abs.yMin));
             Frame.Add(new Drawn
             {
                 Kind = kind,
-                Rect = Rect.MinMaxRect(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Max(a.x, b.x), Math.Max(a.y, b.y)),
+                Rect = Rect.MinMaxRect(Math.Min(Math.Min(a.x, b.x), Math.Min(c.x, d.x)), Math.Min(Math.Min(a.y, b.y), Math.Min(c.y, d.y)),
+                                       Math.Max(Math.Max(a.x, b.x), Math.Max(c.x, d.x)), Math.Max(Math.Max(a.y, b.y), Math.Max(c.y, d.y))),
                 Text = content.Text,
                 Tooltip = content.tooltip,
                 On = on,
