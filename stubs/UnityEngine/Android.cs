@@ -12,13 +12,6 @@ using UnityEngine.StandIn;
 
 namespace UnityEngine
 {
-    public class AndroidJavaException : Exception
-    {
-        public AndroidJavaException(string message) : base(message)
-        {
-        }
-    }
-
     public class AndroidJavaObject : IDisposable
     {
         internal const string PackageName = "fr.obdalia.game";
@@ -29,7 +22,7 @@ namespace UnityEngine
         internal AndroidJavaObject(string className, bool isClass)
         {
             if (Application.platform != RuntimePlatform.Android)
-                throw new AndroidJavaException("Java n'est disponible que sur Android : " + className);
+                throw new Exception("Java n'est disponible que sur Android : " + className);
             ClassName = className;
         }
 
@@ -50,7 +43,7 @@ namespace UnityEngine
             }
         }
 
-        AndroidJavaException Unknown(string call) => new AndroidJavaException("java.lang.NoSuchMethodError: " + call);
+        Exception Unknown(string call) => new Exception("java.lang.NoSuchMethodError: " + call);
 
         public FieldType Get<FieldType>(string fieldName)
         {
@@ -86,7 +79,7 @@ namespace UnityEngine
             {
                 string authority = (string)args[1];
                 if (authority != PackageName + ".fileprovider")
-                    throw new AndroidJavaException("java.lang.IllegalArgumentException: Couldn't find meta-data for provider with authority " + authority);
+                    throw new Exception("java.lang.IllegalArgumentException: Couldn't find meta-data for provider with authority " + authority);
                 string file = (string)((AndroidJavaObject)args[2]).Fields["path"];
                 return (ReturnType)(object)Uri("content://" + authority + "/cache/" + Path.GetFileName(file));
             }
@@ -109,7 +102,7 @@ namespace UnityEngine
                 case "android.app.Activity.getPackageManager":
                     return new AndroidJavaObject("android.content.pm.PackageManager", true);
                 case "android.content.pm.PackageManager.getPackageInfo":
-                    if ((string)args[0] != PackageName) throw new AndroidJavaException("NameNotFoundException: " + args[0]);
+                    if ((string)args[0] != PackageName) throw new Exception("NameNotFoundException: " + args[0]);
                     return new AndroidJavaObject("android.content.pm.PackageInfo", true);
                 case "android.content.pm.PackageManager.canRequestPackageInstalls":
                     return Settings.GetInt("OBDALIA_ANDROID_INSTALL_ALLOWED", 1) != 0;

@@ -50,11 +50,11 @@ namespace UnityEngine
         public static int height => Settings.GetInt("OBDALIA_SCREEN_HEIGHT", 720);
         public static float dpi => Settings.GetInt("OBDALIA_SCREEN_DPI", 96);
 
-        public static bool autorotateToPortrait { get; set; }
-        public static bool autorotateToPortraitUpsideDown { get; set; }
-        public static bool autorotateToLandscapeLeft { get; set; }
-        public static bool autorotateToLandscapeRight { get; set; }
-        public static ScreenOrientation orientation { get; set; }
+        public static bool autorotateToPortrait { internal get; set; }
+        public static bool autorotateToPortraitUpsideDown { internal get; set; }
+        public static bool autorotateToLandscapeLeft { internal get; set; }
+        public static bool autorotateToLandscapeRight { internal get; set; }
+        public static ScreenOrientation orientation { internal get; set; }
     }
 
     public static class Time
@@ -85,7 +85,7 @@ namespace UnityEngine
             {
                 if (info.Kind != JsonTypeInfoKind.Object) return;
                 for (int i = info.Properties.Count - 1; i >= 0; i--)
-                    if (!(info.Properties[i].AttributeProvider is FieldInfo field) || field.IsNotSerialized)
+                    if (!(info.Properties[i].AttributeProvider is FieldInfo field) || field.IsDefined(typeof(NonSerializedAttribute)))
                         info.Properties.RemoveAt(i);
             });
             return new JsonSerializerOptions { IncludeFields = true, WriteIndented = indented, TypeInfoResolver = resolver };

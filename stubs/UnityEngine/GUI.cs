@@ -39,13 +39,11 @@ namespace UnityEngine
 
     public enum FontStyle
     {
-        Normal,
         Bold
     }
 
     public enum TextClipping
     {
-        Overflow,
         Clip
     }
 
@@ -82,7 +80,7 @@ namespace UnityEngine
         internal RectOffset Padding = new RectOffset();
         internal bool StretchWidth;
 
-        public GUIStyle()
+        internal GUIStyle()
         {
         }
 
@@ -138,6 +136,10 @@ namespace UnityEngine
 
     public class GUISkin
     {
+        internal GUISkin()
+        {
+        }
+
         public GUIStyle label { get; } = new GUIStyle
         {
             wordWrap = true, StretchWidth = true, Padding = new RectOffset { left = 2, right = 2, top = 1, bottom = 1 }
@@ -157,9 +159,9 @@ namespace UnityEngine
 
         public static void RotateAroundPivot(float angle, Vector2 pivotPoint)
         {
-            Matrix4x4 turn = Matrix4x4.TRS(pivotPoint, Quaternion.Euler(0f, 0f, angle), Vector3.one)
-                             * Matrix4x4.TRS(pivotPoint * -1f, Quaternion.identity, Vector3.one);
-            GUI.matrix = turn * GUI.matrix;
+            Matrix4x4 turn = Matrix4x4.Multiply(Matrix4x4.TRS(pivotPoint, Quaternion.Euler(0f, 0f, angle), Vector3.one),
+                                                Matrix4x4.TRS(pivotPoint * -1f, Quaternion.identity, Vector3.one));
+            GUI.matrix = Matrix4x4.Multiply(turn, GUI.matrix);
         }
     }
 
@@ -306,7 +308,8 @@ namespace UnityEngine.StandIn
 
         public override string ToString()
         {
-            string line = Kind + " " + Rect;
+            if (Kind == "mesh" || Kind == "camera") return Kind + " " + Text;
+            string line = Kind + " " + (Kind == "caption" ? Rect.x.ToString("0") + " " + Rect.y.ToString("0") : Rect.ToString());
             if (Kind == "fill") return line + " " + Color;
             if (!string.IsNullOrEmpty(Text)) line += " \"" + Text.Replace("\n", "\\n") + "\"";
             if (!string.IsNullOrEmpty(Tooltip)) line += " tooltip=\"" + Tooltip + "\"";

@@ -76,12 +76,12 @@ namespace UnityEngine
 
     public struct Quaternion
     {
-        public float x;
-        public float y;
-        public float z;
-        public float w;
+        internal float x;
+        internal float y;
+        internal float z;
+        internal float w;
 
-        public Quaternion(float x, float y, float z, float w)
+        internal Quaternion(float x, float y, float z, float w)
         {
             this.x = x;
             this.y = y;
@@ -95,7 +95,7 @@ namespace UnityEngine
         public static Quaternion Euler(float x, float y, float z)
         {
             Quaternion qx = Axis(x, 1f, 0f, 0f), qy = Axis(y, 0f, 1f, 0f), qz = Axis(z, 0f, 0f, 1f);
-            return qy * qx * qz;
+            return Multiply(Multiply(qy, qx), qz);
         }
 
         static Quaternion Axis(float degrees, float ax, float ay, float az)
@@ -105,7 +105,7 @@ namespace UnityEngine
             return new Quaternion(ax * s, ay * s, az * s, (float)Math.Cos(half));
         }
 
-        public static Quaternion operator *(Quaternion a, Quaternion b)
+        internal static Quaternion Multiply(Quaternion a, Quaternion b)
         {
             return new Quaternion(
                 a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
@@ -114,9 +114,9 @@ namespace UnityEngine
                 a.w * b.w - a.x * b.x - a.y * b.y - a.z * b.z);
         }
 
-        public static Vector3 operator *(Quaternion q, Vector3 v)
+        /// <summary>The vector turned by the rotation: v + 2w(q×v) + 2q×(q×v).</summary>
+        internal static Vector3 Rotate(Quaternion q, Vector3 v)
         {
-            // v + 2w(q×v) + 2q×(q×v)
             float tx = 2f * (q.y * v.z - q.z * v.y);
             float ty = 2f * (q.z * v.x - q.x * v.z);
             float tz = 2f * (q.x * v.y - q.y * v.x);
@@ -143,9 +143,9 @@ namespace UnityEngine
 
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
         {
-            Vector3 cx = q * new Vector3(s.x, 0f, 0f);
-            Vector3 cy = q * new Vector3(0f, s.y, 0f);
-            Vector3 cz = q * new Vector3(0f, 0f, s.z);
+            Vector3 cx = Quaternion.Rotate(q, new Vector3(s.x, 0f, 0f));
+            Vector3 cy = Quaternion.Rotate(q, new Vector3(0f, s.y, 0f));
+            Vector3 cz = Quaternion.Rotate(q, new Vector3(0f, 0f, s.z));
             return new Matrix4x4(new[]
             {
                 cx.x, cy.x, cz.x, pos.x,
@@ -155,7 +155,7 @@ namespace UnityEngine
             });
         }
 
-        public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
+        internal static Matrix4x4 Multiply(Matrix4x4 a, Matrix4x4 b)
         {
             var m = new float[16];
             for (int r = 0; r < 4; r++)
@@ -221,10 +221,10 @@ namespace UnityEngine
 
     public class RectOffset
     {
-        public int left;
-        public int right;
-        public int top;
-        public int bottom;
+        internal int left;
+        internal int right;
+        internal int top;
+        internal int bottom;
     }
 
     public struct Color
@@ -280,12 +280,12 @@ namespace UnityEngine
 
     public struct Color32
     {
-        public byte r;
-        public byte g;
-        public byte b;
-        public byte a;
+        internal byte r;
+        internal byte g;
+        internal byte b;
+        internal byte a;
 
-        public Color32(byte r, byte g, byte b, byte a)
+        internal Color32(byte r, byte g, byte b, byte a)
         {
             this.r = r;
             this.g = g;

@@ -10,7 +10,7 @@ using UnityEngine.StandIn;
 
 namespace UnityEngine.Networking
 {
-    public class DownloadHandler : IDisposable
+    public class DownloadHandler
     {
         internal readonly MemoryStream Buffer = new MemoryStream();
 
@@ -19,10 +19,6 @@ namespace UnityEngine.Networking
         internal virtual Stream Open() => Buffer;
 
         internal virtual void Abort()
-        {
-        }
-
-        public void Dispose()
         {
         }
     }

@@ -11,7 +11,7 @@ namespace UnityEngine
 {
     public class Object
     {
-        public string name { get; set; }
+        public string name { internal get; set; }
 
         public static bool operator ==(Object x, Object y) => ReferenceEquals(x, y);
         public static bool operator !=(Object x, Object y) => !ReferenceEquals(x, y);
@@ -24,7 +24,7 @@ namespace UnityEngine
         internal readonly List<Component> Components = new List<Component>();
         internal bool ActiveSelf = true;
 
-        public string tag { get; set; } = "Untagged";
+        public string tag { internal get; set; } = "Untagged";
         public Transform transform { get; }
 
         public GameObject(string name)
@@ -98,8 +98,8 @@ namespace UnityEngine
 
         public Vector3 position
         {
-            get => Parent == null ? _localPosition : Parent.position + Parent.WorldRotation * _localPosition;
-            set => _localPosition = Parent == null ? value : Inverse(Parent.WorldRotation) * (value - Parent.position);
+            get => Parent == null ? _localPosition : Parent.position + Quaternion.Rotate(Parent.WorldRotation, _localPosition);
+            set => _localPosition = Parent == null ? value : Quaternion.Rotate(Inverse(Parent.WorldRotation), value - Parent.position);
         }
 
         public Vector3 localPosition
@@ -109,7 +109,7 @@ namespace UnityEngine
 
         public Quaternion rotation
         {
-            set => _localRotation = Parent == null ? value : Inverse(Parent.WorldRotation) * value;
+            set => _localRotation = Parent == null ? value : Quaternion.Multiply(Inverse(Parent.WorldRotation), value);
         }
 
         public Quaternion localRotation
@@ -117,7 +117,7 @@ namespace UnityEngine
             set => _localRotation = value;
         }
 
-        internal Quaternion WorldRotation => Parent == null ? _localRotation : Parent.WorldRotation * _localRotation;
+        internal Quaternion WorldRotation => Parent == null ? _localRotation : Quaternion.Multiply(Parent.WorldRotation, _localRotation);
 
         static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
 
@@ -132,11 +132,7 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component
-    {
-    }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
         internal bool Started;
 
@@ -183,12 +179,12 @@ namespace UnityEngine
     }
 
     /// <summary>An orthographic camera looking down +z, with no rotation: the only kind the board uses.</summary>
-    public class Camera : Behaviour
+    public class Camera : Component
     {
-        public bool orthographic { get; set; }
+        public bool orthographic { internal get; set; }
         public float orthographicSize { get; set; } = 5f;
-        public CameraClearFlags clearFlags { get; set; }
-        public Color backgroundColor { get; set; }
+        public CameraClearFlags clearFlags { internal get; set; }
+        public Color backgroundColor { internal get; set; }
 
         public static Camera main
         {
@@ -229,7 +225,7 @@ namespace UnityEngine
         internal readonly List<Color32> Colors = new List<Color32>();
         internal readonly List<int> Triangles = new List<int>();
 
-        public IndexFormat indexFormat { get; set; }
+        public IndexFormat indexFormat { internal get; set; }
 
         public void Clear()
         {
@@ -267,14 +263,14 @@ namespace UnityEngine
 
     public class MeshFilter : Component
     {
-        public Mesh sharedMesh { get; set; }
+        public Mesh sharedMesh { internal get; set; }
     }
 
     public class Renderer : Component
     {
-        public bool receiveShadows { get; set; }
-        public Material sharedMaterial { get; set; }
-        public ShadowCastingMode shadowCastingMode { get; set; }
+        public bool receiveShadows { internal get; set; }
+        public Material sharedMaterial { internal get; set; }
+        public ShadowCastingMode shadowCastingMode { internal get; set; }
     }
 
     public class MeshRenderer : Renderer
@@ -293,13 +289,13 @@ namespace UnityEngine
             name = shader?.name;
         }
 
-        public Texture mainTexture { get; set; }
+        public Texture mainTexture { internal get; set; }
     }
 
     public class Texture : Object
     {
-        public int width { get; protected set; }
-        public int height { get; protected set; }
+        internal int Width;
+        internal int Height;
     }
 
     public class Texture2D : Texture
@@ -308,8 +304,8 @@ namespace UnityEngine
 
         public Texture2D(int width, int height)
         {
-            this.width = width;
-            this.height = height;
+            Width = width;
+            Height = height;
         }
 
         public static Texture2D whiteTexture => _white ?? (_white = new Texture2D(4, 4) { name = "white" });
@@ -357,25 +353,21 @@ namespace UnityEngine
     {
         UpperLeft,
         UpperCenter,
-        UpperRight,
         MiddleLeft,
         MiddleCenter,
-        MiddleRight,
-        LowerLeft,
-        LowerCenter,
-        LowerRight
+        MiddleRight
     }
 
     [RequireComponent(typeof(MeshRenderer))]
     public class TextMesh : Component
     {
-        public string text { get; set; }
-        public Color color { get; set; } = Color.white;
-        public float characterSize { get; set; } = 1f;
-        public Font font { get; set; }
-        public int fontSize { get; set; }
-        public TextAlignment alignment { get; set; }
-        public TextAnchor anchor { get; set; }
+        public string text { internal get; set; }
+        public Color color { internal get; set; } = Color.white;
+        public float characterSize { internal get; set; } = 1f;
+        public Font font { internal get; set; }
+        public int fontSize { internal get; set; }
+        public TextAlignment alignment { internal get; set; }
+        public TextAnchor anchor { internal get; set; }
     }
 }
 
@@ -383,13 +375,11 @@ namespace UnityEngine.Rendering
 {
     public enum IndexFormat
     {
-        UInt16,
         UInt32
     }
 
     public enum ShadowCastingMode
     {
-        Off,
-        On
+        Off
     }
 }
