@@ -422,9 +422,9 @@ namespace OBDALIA.Game
 
             // A weighted splitter or maker already names its bits in the per-bit captions.
             bool weighted = type.Primitive == PrimitiveKind.Splitter || type.Primitive == PrimitiveKind.Maker;
-            // A multi-bit shift register shows only its name, as does a single-bit part of any
+            // A multi-bit splitter or maker shows only its name, as does a single-bit part of any
             // other kind. Everything else gets its width appended, for example "name\n8 bits", or
-            // "name\n1 bit" for a one-bit shift register.
+            // "name\n1 bit" for a one-bit splitter or maker.
             if (weighted && placed.Width > 1) return name;
             if (!weighted && placed.Width <= 1) return name;
             return name + "\n" + placed.Width + (placed.Width > 1 ? " bits" : " bit");
