@@ -69,7 +69,18 @@ namespace OBDALIA.Player
             for (int i = 0; i < count; i++) Engine.Frame();
         }
 
-        static void Seconds(float seconds) => Frames(Math.Max(1, (int)Math.Round(seconds / Engine.FrameSeconds)));
+        /// <summary>
+        /// Frames for that long. Paced ones also take that long for real, so a download or a
+        /// server has the time too.
+        /// </summary>
+        static void Seconds(float seconds, bool paced = false)
+        {
+            for (int i = 0; i < Math.Max(1, (int)Math.Round(seconds / Engine.FrameSeconds)); i++)
+            {
+                Engine.Frame();
+                if (paced) System.Threading.Thread.Sleep(TimeSpan.FromSeconds(Engine.FrameSeconds));
+            }
+        }
 
         static void Play(string[] w, TextWriter output)
         {
@@ -129,12 +140,7 @@ namespace OBDALIA.Player
                     Frames(1);
                     break;
                 case "wait":
-                    // Paced at the frame rate, so a download or a server has the real time too.
-                    for (int i = 0; i < Math.Max(1, (int)Math.Round(F(w, 1) / Engine.FrameSeconds)); i++)
-                    {
-                        Engine.Frame();
-                        System.Threading.Thread.Sleep(TimeSpan.FromSeconds(Engine.FrameSeconds));
-                    }
+                    Seconds(F(w, 1), paced: true);
                     break;
                 case "pause":
                     Engine.Pause(true);
