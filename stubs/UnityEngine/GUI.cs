@@ -331,7 +331,6 @@ namespace UnityEngine.StandIn
         internal static int HotControl;
         internal static int NextId;
         internal static readonly List<Clip> Clips = new List<Clip>();
-        internal static readonly List<Drawn> Frame = new List<Drawn>();
 
         static Clip Top => Clips[Clips.Count - 1];
 
@@ -426,7 +425,7 @@ namespace UnityEngine.StandIn
             // The bounds of the four corners, so a turned rect still covers what it drew.
             Vector2 a = GUI.matrix.MultiplyPoint(abs.min), b = GUI.matrix.MultiplyPoint(abs.max);
             Vector2 c = GUI.matrix.MultiplyPoint(new Vector2(abs.xMin, abs.yMax)), d = GUI.matrix.MultiplyPoint(new Vector2(abs.xMax, abs.yMin));
-            Frame.Add(new Drawn
+            Engine.Shown.Add(new Drawn
             {
                 Kind = kind,
                 Rect = Rect.MinMaxRect(Math.Min(Math.Min(a.x, b.x), Math.Min(c.x, d.x)), Math.Min(Math.Min(a.y, b.y), Math.Min(c.y, d.y)),

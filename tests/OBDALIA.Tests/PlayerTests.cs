@@ -87,6 +87,8 @@ namespace OBDALIA.Tests
             Settings.Set("OBDALIA_DATA_PATH", null);
             Settings.Set("OBDALIA_URL_MAP", null);
             Folder.Dispose();
+            // The loop logs what a script throws and goes on, as the engine does; here it is a fault.
+            Assert.Empty(Engine.Errors);
         }
     }
 
