@@ -3,7 +3,7 @@ using UnityEngine;
 namespace OBDALIA.Game
 {
     /// <summary>
-    /// Builds the board from nothing: camera, circuit view, level session and input are all created
+    /// Builds the board from nothing: camera, board grid, circuit view, level session and input are all created
     /// in code rather than kept in the scene, and the screen is locked to landscape.
     /// </summary>
     public class BoardBootstrap : MonoBehaviour

@@ -234,7 +234,7 @@ namespace OBDALIA.Game
         }
 
         /// <summary>
-        /// One caption per body, turned with its rotation; shift registers get one per bit instead.
+        /// One caption per body, turned with its rotation; splitters and makers get one per bit instead.
         /// </summary>
         void RebuildLabels()
         {

@@ -277,7 +277,7 @@ namespace OBDALIA.Game
             float centerY = height * 0.5f + span * 0.5f - pinIndex * spacing;
             if (IsWideBody(type) && count == 1)
             {
-                // One lane on one side of a count-predominant body (ByteToBits, two
+                // One lane on one side of a count-predominant body (Splitter, two
                 // outputs) — the empty counterpart left its lane vacant, so this one
                 // does not float into it.
                 int otherCount = Mathf.Max(1, Mathf.Max(

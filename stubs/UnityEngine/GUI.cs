@@ -4,7 +4,6 @@
 // listing (see StandIn.Engine).
 using System;
 using System.Collections.Generic;
-using System.Text.RegularExpressions;
 using UnityEngine.StandIn;
 
 namespace UnityEngine
@@ -110,13 +109,9 @@ namespace UnityEngine
         float CharWidth => Font * 0.55f;
         float LineHeight => Mathf.Round(Font * 1.25f);
 
-        static readonly Regex Tags = new Regex("<[^>]*>");
-
-        string Plain(GUIContent content) => Tags.Replace(content.Text ?? "", "");
-
         public Vector2 CalcSize(GUIContent content)
         {
-            string[] lines = Plain(content).Split('\n');
+            string[] lines = content.Text.Split('\n');
             int longest = 0;
             foreach (string line in lines) longest = Math.Max(longest, line.Length);
             return new Vector2(longest * CharWidth + Padding.left + Padding.right,
@@ -128,7 +123,7 @@ namespace UnityEngine
             if (!wordWrap) return CalcSize(content).y;
             int perLine = Math.Max(1, (int)((width - Padding.left - Padding.right) / CharWidth));
             int count = 0;
-            foreach (string line in Plain(content).Split('\n'))
+            foreach (string line in content.Text.Split('\n'))
                 count += Math.Max(1, (line.Length + perLine - 1) / perLine);
             return count * LineHeight + Padding.top + Padding.bottom;
         }

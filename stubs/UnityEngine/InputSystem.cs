@@ -14,21 +14,17 @@ namespace UnityEngine.InputSystem
         public TValue ReadValue() => Value;
     }
 
-    public class Pointer
-    {
-        public Vector2Control position { get; } = new Vector2Control();
-    }
-
-    public class Mouse : Pointer
+    public class Mouse
     {
         public static Mouse current { get; internal set; } = new Mouse();
 
+        public Vector2Control position { get; } = new Vector2Control();
         public ButtonControl leftButton { get; } = new ButtonControl();
         public ButtonControl rightButton { get; } = new ButtonControl();
         public DeltaControl scroll { get; } = new DeltaControl();
     }
 
-    public class Touchscreen : Pointer
+    public class Touchscreen
     {
         public static Touchscreen current { get; internal set; } = new Touchscreen();
 

@@ -13,14 +13,12 @@ namespace UnityEngine.StandIn
             public List<Entry> Children;   // null for a leaf
             public bool Vertical;
             public bool Scroll;
-            public bool Area;
             public GUIContent Content;
             public GUIStyle Style;
             public float MinWidth, MinHeight;
             public float? FixedWidth, FixedHeight;
-            public bool ExpandWidth, ExpandHeight, Flexible;
+            public bool ExpandWidth, ExpandHeight;
             public Rect Rect;
-            public Vector2 ScrollPosition;
             public Entry Inner;            // a scroll view's content
         }
 
@@ -47,7 +45,7 @@ namespace UnityEngine.StandIn
             if (_building)
             {
                 record.Calls.Clear();
-                _root = new Entry { Children = new List<Entry>(), Vertical = true, Area = true };
+                _root = new Entry { Children = new List<Entry>(), Vertical = true };
                 Open.Push(_root);
             }
             record.Cursor = 0;
@@ -101,7 +99,7 @@ namespace UnityEngine.StandIn
                 Last = Take().Rect;
                 return Last;
             }
-            var entry = new Entry { Content = content, Style = style, Flexible = flexible };
+            var entry = new Entry { Content = content, Style = style };
             bool alongY = Open.Count == 0 || Open.Peek().Vertical;
             if (content != null)
             {
@@ -136,7 +134,7 @@ namespace UnityEngine.StandIn
                 Gui.PushClip(rect, Vector2.zero);
                 return;
             }
-            var entry = new Entry { Children = new List<Entry>(), Vertical = true, Area = true, Rect = rect };
+            var entry = new Entry { Children = new List<Entry>(), Vertical = true, Rect = rect };
             _record.Calls.Add(entry);
             Open.Push(entry);
         }
@@ -177,8 +175,7 @@ namespace UnityEngine.StandIn
             }
             var entry = new Entry
             {
-                Children = new List<Entry>(), Vertical = true, Scroll = true, ExpandWidth = true, ExpandHeight = true,
-                ScrollPosition = position
+                Children = new List<Entry>(), Vertical = true, Scroll = true, ExpandWidth = true, ExpandHeight = true
             };
             entry.Inner = new Entry { Children = entry.Children, Vertical = true };
             Apply(entry, options);

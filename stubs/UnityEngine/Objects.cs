@@ -145,13 +145,13 @@ namespace UnityEngine
     public sealed class Coroutine
     {
         internal readonly MonoBehaviour Owner;
-        internal readonly Stack<IEnumerator> Frames = new Stack<IEnumerator>();
+        internal readonly IEnumerator Routine;
         internal object Waiting;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             Owner = owner;
-            Frames.Push(routine);
+            Routine = routine;
         }
     }
 

@@ -214,10 +214,10 @@ namespace OBDALIA.Tests
                 Assert.True(game.View.TryGetSignal(outPin, out ulong before));
                 Assert.Equal(0UL, before);
                 game.Click("Tic");
-                game.View.TryGetSignal(outPin, out ulong ticked);
+                Assert.True(game.View.TryGetSignal(outPin, out ulong ticked));
                 Assert.Equal(1UL, ticked);
                 game.Click("Reset");
-                game.View.TryGetSignal(outPin, out ulong reset);
+                Assert.True(game.View.TryGetSignal(outPin, out ulong reset));
                 Assert.Equal(0UL, reset);
             }
         }

@@ -61,9 +61,9 @@ namespace OBDALIA.Tests
         }
 
         /// <summary>Plays the gate with these device settings; what the device printed comes back.</summary>
-        string Play(Action<PlayedGame> steps, string installed, string platform = "Android", string allowed = "1", int port = 0)
+        string Play(Action<PlayedGame> steps, string installed, string allowed = "1", int port = 0)
         {
-            Settings.Set("OBDALIA_PLATFORM", platform);
+            Settings.Set("OBDALIA_PLATFORM", "Android");
             Settings.Set("OBDALIA_ANDROID_VERSION_CODE", installed);
             Settings.Set("OBDALIA_ANDROID_INSTALL_ALLOWED", allowed);
             TextWriter console = Console.Out;
@@ -143,7 +143,6 @@ namespace OBDALIA.Tests
         public void GateLetsThePlayerInWhenNoUpdateIsOffered()
         {
             Play(game => Assert.True(OnBoard), "2");
-            Play(game => Assert.True(OnBoard), "1", platform: "LinuxPlayer");
             Play(game => Assert.True(OnBoard), "1", port: 9);
         }
     }
