@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using OBDALIA.Core;
 using UnityEngine;
 
@@ -10,16 +9,6 @@ namespace OBDALIA.Game
     /// </summary>
     public static class SymbolTiles
     {
-        private static readonly Dictionary<(string, int), Texture2D> Made = new Dictionary<(string, int), Texture2D>();
-
-        public static Texture2D Of(ComponentType type, int pixels)
-        {
-            if (!Made.TryGetValue((type.Id, pixels), out Texture2D texture))
-            {
-                texture = new Texture2D(pixels, pixels) { name = type.Id };
-                Made.Add((type.Id, pixels), texture);
-            }
-            return texture;
-        }
+        public static Texture2D Of(ComponentType type, int pixels) => ToolIcons.Blank(type.Id, pixels);
     }
 }

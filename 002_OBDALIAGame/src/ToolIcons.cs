@@ -9,14 +9,17 @@ namespace OBDALIA.Game
     /// </summary>
     public static class ToolIcons
     {
-        private static readonly Dictionary<(ToolIcon, int), Texture2D> Made = new Dictionary<(ToolIcon, int), Texture2D>();
+        private static readonly Dictionary<(string, int), Texture2D> Made = new Dictionary<(string, int), Texture2D>();
 
-        public static Texture2D Of(ToolIcon icon, int pixels)
+        public static Texture2D Of(ToolIcon icon, int pixels) => Blank(icon.ToString(), pixels);
+
+        /// <summary>The blank placeholder of this name and size; the palette's tiles use it too.</summary>
+        internal static Texture2D Blank(string name, int pixels)
         {
-            if (!Made.TryGetValue((icon, pixels), out Texture2D texture))
+            if (!Made.TryGetValue((name, pixels), out Texture2D texture))
             {
-                texture = new Texture2D(pixels, pixels) { name = icon.ToString() };
-                Made.Add((icon, pixels), texture);
+                texture = new Texture2D(pixels, pixels) { name = name };
+                Made.Add((name, pixels), texture);
             }
             return texture;
         }

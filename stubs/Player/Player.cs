@@ -82,18 +82,23 @@ namespace OBDALIA.Player
             }
         }
 
+        /// <summary>Down for one frame, then up, then frames for the release to be seen.</summary>
+        static void Press(Action<bool> button, int framesAfter)
+        {
+            button(true);
+            Frames(1);
+            button(false);
+            Frames(framesAfter);
+        }
+
         static void Play(string[] w, TextWriter output)
         {
             switch (w[0])
             {
                 case "click":
                 case "rclick":
-                    Action<bool> button = w[0] == "click" ? (Action<bool>)Devices.Left : Devices.Right;
                     Devices.Pointer(F(w, 1), F(w, 2));
-                    button(true);
-                    Frames(1);
-                    button(false);
-                    Frames(2);
+                    Press(w[0] == "click" ? (Action<bool>)Devices.Left : Devices.Right, 2);
                     break;
                 case "drag":
                     Devices.Pointer(F(w, 1), F(w, 2));
@@ -119,10 +124,7 @@ namespace OBDALIA.Player
                     Frames(1);
                     break;
                 case "tap":
-                    Devices.Finger(0, F(w, 1), F(w, 2), true);
-                    Frames(1);
-                    Devices.Finger(0, F(w, 1), F(w, 2), false);
-                    Frames(2);
+                    Press(down => Devices.Finger(0, F(w, 1), F(w, 2), down), 2);
                     break;
                 case "pinch":
                     Pinch(F(w, 1), F(w, 2), F(w, 3), F(w, 4));
@@ -134,10 +136,7 @@ namespace OBDALIA.Player
                     break;
                 case "key":
                     if (w[1] != "escape") throw new FormatException();
-                    Devices.Escape(true);
-                    Frames(1);
-                    Devices.Escape(false);
-                    Frames(1);
+                    Press(Devices.Escape, 1);
                     break;
                 case "wait":
                     Seconds(F(w, 1), paced: true);

@@ -202,7 +202,7 @@ namespace UnityEngine
 
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode)
         {
-            Gui.Draw(image == Texture2D.whiteTexture ? "fill" : "image", position, new GUIContent(image?.name), false, color);
+            DrawTexture(position, image, scaleMode, true, 0f, color, 0f, 0f);
         }
 
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend,

@@ -253,20 +253,7 @@ namespace UnityEngine.StandIn
                     PlaceX(c, x, c.FixedWidth ?? (c.ExpandWidth ? width : Math.Min(c.MinWidth, width)));
                 return;
             }
-            float extra = width;
-            int expanders = 0;
-            foreach (Entry c in e.Children)
-            {
-                extra -= c.MinWidth;
-                if (c.ExpandWidth && !c.FixedWidth.HasValue) expanders++;
-            }
-            float share = expanders > 0 && extra > 0f ? extra / expanders : 0f;
-            foreach (Entry c in e.Children)
-            {
-                float w = c.MinWidth + (c.ExpandWidth && !c.FixedWidth.HasValue ? share : 0f);
-                PlaceX(c, x, w);
-                x += w;
-            }
+            Stack(e.Children, x, width, c => c.MinWidth, c => c.ExpandWidth && !c.FixedWidth.HasValue, PlaceX);
         }
 
         static void MeasureHeight(Entry e)
@@ -311,19 +298,29 @@ namespace UnityEngine.StandIn
                     PlaceY(c, y, c.FixedHeight ?? (c.Children != null ? height : c.MinHeight));
                 return;
             }
-            float extra = height;
+            Stack(e.Children, y, height, c => c.MinHeight, c => c.ExpandHeight && !c.FixedHeight.HasValue, PlaceY);
+        }
+
+        /// <summary>
+        /// Lays children one after the other along an axis, each at its minimum size; the room
+        /// left over is shared equally among those that expand.
+        /// </summary>
+        static void Stack(List<Entry> children, float start, float length, Func<Entry, float> min,
+                          Func<Entry, bool> expands, Action<Entry, float, float> place)
+        {
+            float extra = length;
             int expanders = 0;
-            foreach (Entry c in e.Children)
+            foreach (Entry c in children)
             {
-                extra -= c.MinHeight;
-                if (c.ExpandHeight && !c.FixedHeight.HasValue) expanders++;
+                extra -= min(c);
+                if (expands(c)) expanders++;
             }
             float share = expanders > 0 && extra > 0f ? extra / expanders : 0f;
-            foreach (Entry c in e.Children)
+            foreach (Entry c in children)
             {
-                float h = c.MinHeight + (c.ExpandHeight && !c.FixedHeight.HasValue ? share : 0f);
-                PlaceY(c, y, h);
-                y += h;
+                float size = min(c) + (expands(c) ? share : 0f);
+                place(c, start, size);
+                start += size;
             }
         }
     }

@@ -59,6 +59,11 @@ namespace OBDALIA.Tests
 
         public void Click(string name) => Do("click " + At(Shown(name).Rect.center));
 
+        public void Drag(Vector2 from, Vector2 to) => Do("drag " + At(from) + " " + At(to));
+
+        /// <summary>The level's port with this label.</summary>
+        public PlacedComponent Port(string label) => View.Design.Components.First(c => c.Label == label);
+
         /// <summary>A board point on screen, from the top left.</summary>
         public static Vector2 OnScreen(Vector2 world)
         {
@@ -113,8 +118,8 @@ namespace OBDALIA.Tests
             using (var game = new PlayedGame())
             {
                 var nand = game.PlaceNand(640, 300);
-                var a = game.View.Design.Components.First(c => c.Label == "a");
-                game.Do("drag " + PlayedGame.At(game.Pin(a, 0, true)) + " " + PlayedGame.At(game.Pin(nand, 0, false)));
+                var a = game.Port("a");
+                game.Drag(game.Pin(a, 0, true), game.Pin(nand, 0, false));
                 Wire wire = Assert.Single(game.View.Design.Wires);
                 Assert.Equal(new[] { new PinRef(a.Id, 0, true), new PinRef(nand.Id, 0, false) }.OrderBy(p => p.ComponentId),
                              new[] { wire.A, wire.B }.OrderBy(p => p.ComponentId));
@@ -126,7 +131,7 @@ namespace OBDALIA.Tests
         {
             using (var game = new PlayedGame())
             {
-                var a = game.View.Design.Components.First(c => c.Label == "a");
+                var a = game.Port("a");
                 game.Do("tap " + PlayedGame.At(game.Body(a)));
                 Assert.Equal(1UL, a.Value);
             }
@@ -138,11 +143,11 @@ namespace OBDALIA.Tests
             using (var game = new PlayedGame())
             {
                 var nand = game.PlaceNand(640, 300);
-                var a = game.View.Design.Components.First(c => c.Label == "a");
-                var output = game.View.Design.Components.First(c => c.Label == "out");
-                game.Do("drag " + PlayedGame.At(game.Pin(a, 0, true)) + " " + PlayedGame.At(game.Pin(nand, 0, false)),
-                        "drag " + PlayedGame.At(game.Pin(nand, 1, false)) + " " + PlayedGame.At(game.Pin(a, 0, true)),
-                        "drag " + PlayedGame.At(game.Pin(nand, 0, true)) + " " + PlayedGame.At(game.Pin(output, 0, false)));
+                var a = game.Port("a");
+                var output = game.Port("out");
+                game.Drag(game.Pin(a, 0, true), game.Pin(nand, 0, false));
+                game.Drag(game.Pin(nand, 1, false), game.Pin(a, 0, true));
+                game.Drag(game.Pin(nand, 0, true), game.Pin(output, 0, false));
                 game.Click("Vérifier");
                 game.Shown("Niveau résolu");
                 Assert.True(new LevelSession().Progress.IsSolved(LevelCatalog.NotGate));
@@ -205,11 +210,11 @@ namespace OBDALIA.Tests
                 game.Click("Delay");
                 game.Do("click 640 300", "key escape");
                 var delay = game.View.Design.Components.Single(c => c.TypeId == "delay");
-                var data = game.View.Design.Components.First(c => c.Label == "data");
-                var output = game.View.Design.Components.First(c => c.Label == "out");
-                game.Do("drag " + PlayedGame.At(game.Pin(data, 0, true)) + " " + PlayedGame.At(game.Pin(delay, 0, false)),
-                        "drag " + PlayedGame.At(game.Pin(delay, 0, true)) + " " + PlayedGame.At(game.Pin(output, 0, false)),
-                        "tap " + PlayedGame.At(game.Body(data)));
+                var data = game.Port("data");
+                var output = game.Port("out");
+                game.Drag(game.Pin(data, 0, true), game.Pin(delay, 0, false));
+                game.Drag(game.Pin(delay, 0, true), game.Pin(output, 0, false));
+                game.Do("tap " + PlayedGame.At(game.Body(data)));
                 var outPin = new PinRef(output.Id, 0, false);
                 Assert.True(game.View.TryGetSignal(outPin, out ulong before));
                 Assert.Equal(0UL, before);
@@ -234,10 +239,10 @@ namespace OBDALIA.Tests
 
                 game.Click("Sélection");
                 Vector2 body = game.Body(nand);
-                game.Do("drag " + PlayedGame.At(body - new Vector2(60f, 60f)) + " " + PlayedGame.At(body + new Vector2(60f, 60f)));
+                game.Drag(body - new Vector2(60f, 60f), body + new Vector2(60f, 60f));
                 game.Click("Sélection");
                 int x = nand.X;
-                game.Do("drag " + PlayedGame.At(body) + " " + PlayedGame.At(body + new Vector2(100f, 0f)));
+                game.Drag(body, body + new Vector2(100f, 0f));
                 Assert.True(nand.X > x);
 
                 game.Click("Supprimer");
@@ -271,11 +276,11 @@ namespace OBDALIA.Tests
             using (var game = new PlayedGame())
             {
                 var nand = game.PlaceNand(640, 300);
-                var a = game.View.Design.Components.First(c => c.Label == "a");
+                var a = game.Port("a");
                 game.Click(Engine.Shown.First(d => d.Tooltip != null && d.Tooltip.StartsWith("Couleur du câble")).Tooltip);
                 game.Click(WireColors.NameOf(3));
                 Assert.Equal(3, game.View.PenColorIndex);
-                game.Do("drag " + PlayedGame.At(game.Pin(a, 0, true)) + " " + PlayedGame.At(game.Pin(nand, 0, false)));
+                game.Drag(game.Pin(a, 0, true), game.Pin(nand, 0, false));
                 Assert.Equal(3, Assert.Single(game.View.Design.Wires).ColorIndex);
             }
         }
