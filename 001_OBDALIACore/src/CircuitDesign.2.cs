@@ -378,7 +378,7 @@ namespace OBDALIA.Core
 
             foreach (Wire w in Wires)
             {
-                Wire copy = new Wire(w.A, w.B);
+                Wire copy = new Wire(w.A, w.B) { ColorIndex = w.ColorIndex };
                 copy.Points.AddRange(w.Points);
                 clone.Wires.Add(copy);
             }

@@ -130,9 +130,9 @@ namespace OBDALIA.Game
         {
             get
             {
-                // A folded band takes no height, which also frees the bottom of the board for
-                // gestures.
-                if (!_bandOpen) return 0f;
+                // A folded band, or one with nothing to show (DrawBottomBand then draws none), takes
+                // no height, which also frees the bottom of the board for gestures.
+                if (!_bandOpen || (TableLevel == null && InspectedTypeId == null)) return 0f;
                 float scale = TableScale;
                 // A selected multi-bit input port needs room for its bit switches, so the band
                 // gets a taller range.
@@ -226,8 +226,9 @@ namespace OBDALIA.Game
             // The hover tile is re-found on every Repaint by PaletteTile. Leaving the pointer off
             // every tile leaves it null.
             if (Event.current.type == EventType.Repaint) _hoverTypeId = null;
-            // Releasing anywhere ends a long press on a tile, so the card it opened closes.
-            if (Event.current.type == EventType.MouseUp) _pressedTileTypeId = null;
+            // Releasing anywhere ends a long press on a tile, so the card it opened closes. It ends
+            // once the frame is drawn, so the held tile still sees it is inspected and stays unarmed.
+            bool released = Event.current.type == EventType.MouseUp;
             DrawFlowValues();
             DrawSelectionOverlay();
             bool guiWasEnabled = GUI.enabled;
@@ -252,6 +253,7 @@ namespace OBDALIA.Game
             if (_showLevelList && Session != null) DrawLevelList(width, height);
             if (_showManual && Session != null) DrawManual(width, height);
             if (_completed != null) DrawLevelComplete(width, height);
+            if (released) _pressedTileTypeId = null;
         }
 
         /// <summary>
@@ -555,8 +557,9 @@ namespace OBDALIA.Game
                 if (_paletteBounds.Contains(guiPoint)) return true;
             }
             // The bottom band starts at screen y 0. BandHeight is 0 when it is folded, and then
-            // only the toggle corner below blocks.
+            // only the toggle corner below blocks; with nothing to show, not even that is drawn.
             if (screen.y < BandHeight * uiScale) return true;
+            if (TableLevel == null && InspectedTypeId == null) return false;
             // The folded band's toggle square plus 8 pixels of margin, in the bottom-left corner.
             return screen.y < (BandToggleSide + 8f) * uiScale && screen.x < (BandToggleSide + 8f) * uiScale;
         }
@@ -1013,6 +1016,7 @@ namespace OBDALIA.Game
             // GUI y grows downward, so the bottom band is the region past VirtualHeight -
             // bandHeight.
             if (bandHeight > 0f && mouse.y > VirtualHeight - bandHeight) return true;
+            if (TableLevel == null && InspectedTypeId == null) return false;
             return mouse.y > VirtualHeight - BandToggleSide - 8f && mouse.x < BandToggleSide + 8f;
         }
 

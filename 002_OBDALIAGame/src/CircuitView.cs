@@ -369,7 +369,7 @@ namespace OBDALIA.Game
                 var label = GetLabel(used++);
                 Configure(label, 0.26f, TextAnchor.MiddleCenter, BoardTheme.BitWeight, -90f * placed.Rotation);
                 // Bit i has weight 2^i, so on a four-bit register the captions read 1, 2, 4, 8.
-                label.text = (1 << i).ToString();
+                label.text = (1UL << i).ToString();
                 Vector2 inward = ComponentLayout.PinInwardDirection(type, placed, right);
                 // Each weight sits 1.6 units inside its pin, along the pin's inward direction.
                 label.transform.localPosition = pinCentre + inward * 1.6f;

@@ -175,9 +175,9 @@ namespace OBDALIA.Game
                 // the two inputs actually read the difference between
                 // gate and wire passing through.
                 float belly = BellyOf(kind, width, height);
-                // Only the first curve keeps its last point; the next two each skip theirs, so no
-                // joint is doubled and the final point is where the open outline ends.
-                Curve(points, new Vector2(start, height), new Vector2(belly, height * 0.5f), new Vector2(start, 0f), true);
+                // Each curve skips its last point, which the next one starts on, so no joint is
+                // doubled; the outline is drawn closed, back to its first point.
+                Curve(points, new Vector2(start, height), new Vector2(belly, height * 0.5f), new Vector2(start, 0f), false);
                 Curve(points, new Vector2(start, 0f), new Vector2(start + (end - start) * 0.55f, 0f), new Vector2(end, height * 0.5f), false);
                 Curve(points, new Vector2(end, height * 0.5f), new Vector2(start + (end - start) * 0.55f, height), new Vector2(start, height), false);
                 return points;

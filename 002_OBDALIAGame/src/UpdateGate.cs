@@ -159,6 +159,9 @@ namespace OBDALIA.Game
         {
             try
             {
+                // Hors Android, pas de pont Java : le numéro est celui du fichier d'identification.
+                if (!CanInstall)
+                    return int.Parse(File.ReadAllText(Path.Combine(Application.dataPath, BuildStampFile)).Trim());
                 using (var unity = new AndroidJavaClass("com.unity3d.player.UnityPlayer"))
                 using (var activity = unity.GetStatic<AndroidJavaObject>("currentActivity"))
                 using (var manager = activity.Call<AndroidJavaObject>("getPackageManager"))

@@ -21,6 +21,9 @@ namespace UnityEngine
         public static RuntimePlatform platform =>
             Enum.TryParse(Settings.Get("OBDALIA_PLATFORM", "LinuxPlayer"), true, out RuntimePlatform p) ? p : RuntimePlatform.LinuxPlayer;
 
+        /// <summary>The application's own folder: the running program's, unless a setting names another.</summary>
+        public static string dataPath => Settings.Get("OBDALIA_APP_PATH", AppContext.BaseDirectory);
+
         public static string persistentDataPath => Folder("OBDALIA_DATA_PATH", "data");
         public static string temporaryCachePath => Folder("OBDALIA_CACHE_PATH", "cache");
 

@@ -314,6 +314,7 @@ namespace OBDALIA.Tests
             Assert.Equal(1, design.RemoveOrphanJunctions());
 
             design.Components[0].Locked = true;
+            design.Wires[0].ColorIndex = 3;
             var copy = design.Clone();
             Assert.True(design.Clear());
             Assert.Single(design.Components);
@@ -321,6 +322,7 @@ namespace OBDALIA.Tests
             Assert.False(design.Clear());
             Assert.Equal(3, copy.Components.Count);
             Assert.Equal(3, copy.Wires.Count);
+            Assert.Equal(3, copy.Wires[0].ColorIndex);
         }
     }
 

@@ -105,6 +105,9 @@ namespace OBDALIA.Tests
             using (var game = new PlayedGame())
             {
                 game.Click("1 bit");
+                // A long press on the tile only shows its card, so the click after it places nothing.
+                game.Do("hold " + PlayedGame.At(game.Shown("NAND").Rect.center) + " 1", "click 640 300");
+                Assert.DoesNotContain(game.View.Design.Components, c => c.TypeId == Build.Nand);
                 game.Click("NAND");
                 game.Do("click 640 300");
                 Assert.Contains(game.View.Design.Components, c => c.TypeId == Build.Nand);

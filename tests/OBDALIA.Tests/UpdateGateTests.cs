@@ -50,7 +50,7 @@ namespace OBDALIA.Tests
         }
     }
 
-    /// <summary>The game started on a stand-in Android device, against the replacement server.</summary>
+    /// <summary>The game started on a stand-in device, Android unless named, against the replacement server.</summary>
     public class UpdateGateTests : IClassFixture<UpdateServer>
     {
         readonly UpdateServer _server;
@@ -61,9 +61,9 @@ namespace OBDALIA.Tests
         }
 
         /// <summary>Plays the gate with these device settings; what the device printed comes back.</summary>
-        string Play(Action<PlayedGame> steps, string installed, string allowed = "1", int port = 0)
+        string Play(Action<PlayedGame> steps, string installed, string allowed = "1", int port = 0, string platform = "Android")
         {
-            Settings.Set("OBDALIA_PLATFORM", "Android");
+            Settings.Set("OBDALIA_PLATFORM", platform);
             Settings.Set("OBDALIA_ANDROID_VERSION_CODE", installed);
             Settings.Set("OBDALIA_ANDROID_INSTALL_ALLOWED", allowed);
             TextWriter console = Console.Out;
@@ -74,6 +74,9 @@ namespace OBDALIA.Tests
                 using (var game = new PlayedGame())
                 {
                     Settings.Set("OBDALIA_CACHE_PATH", game.Folder.Path);
+                    // Off Android, the installed build is the one the build stamp file names.
+                    File.WriteAllText(game.Folder.File(UpdateGate.BuildStampFile), installed);
+                    Settings.Set("OBDALIA_APP_PATH", game.Folder.Path);
                     Settings.Set("OBDALIA_URL_MAP", UpdateGate.BaseUrl + "=http://127.0.0.1:" + (port == 0 ? _server.Port : port) + "/");
                     OBDALIA.Player.Player.Start();
                     game.Do("wait 0.2");
@@ -83,7 +86,7 @@ namespace OBDALIA.Tests
             finally
             {
                 Console.SetOut(console);
-                foreach (string name in new[] { "OBDALIA_PLATFORM", "OBDALIA_ANDROID_VERSION_CODE", "OBDALIA_ANDROID_INSTALL_ALLOWED", "OBDALIA_CACHE_PATH" })
+                foreach (string name in new[] { "OBDALIA_PLATFORM", "OBDALIA_ANDROID_VERSION_CODE", "OBDALIA_ANDROID_INSTALL_ALLOWED", "OBDALIA_CACHE_PATH", "OBDALIA_APP_PATH" })
                     Settings.Set(name, null);
             }
             return printed.ToString();
@@ -137,6 +140,19 @@ namespace OBDALIA.Tests
                 Assert.True(OnBoard);
             }, "1");
             Assert.DoesNotContain("startActivity", printed);
+        }
+
+        [Fact]
+        public void OlderDesktopBuildOpensTheDownloadPage()
+        {
+            string printed = Play(game =>
+            {
+                game.Shown("Version 1.1 (build 2).\nVous avez le build 1.");
+                game.Click("Ouvrir la page");
+                game.Do("wait 0.1");
+                Assert.True(OnBoard);
+            }, "1", platform: "LinuxPlayer");
+            Assert.Contains("OpenURL " + UpdateGate.BaseUrl, printed);
         }
 
         [Fact]
