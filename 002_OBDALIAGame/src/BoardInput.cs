@@ -130,9 +130,9 @@ namespace OBDALIA.Game
         {
             get
             {
-                // A folded band, or one with nothing to show (DrawBottomBand then draws none), takes
-                // no height, which also frees the bottom of the board for gestures.
-                if (!_bandOpen || (TableLevel == null && InspectedTypeId == null)) return 0f;
+                // A folded band takes no height, which also frees the bottom of the board for
+                // gestures.
+                if (!_bandOpen) return 0f;
                 float scale = TableScale;
                 // A selected multi-bit input port needs room for its bit switches, so the band
                 // gets a taller range.
@@ -556,10 +556,11 @@ namespace OBDALIA.Game
                 if (_flyout.Contains(guiPoint)) return true;
                 if (_paletteBounds.Contains(guiPoint)) return true;
             }
-            // The bottom band starts at screen y 0. BandHeight is 0 when it is folded, and then
-            // only the toggle corner below blocks; with nothing to show, not even that is drawn.
-            if (screen.y < BandHeight * uiScale) return true;
+            // With nothing to show, DrawBottomBand draws neither the band nor its toggle.
             if (TableLevel == null && InspectedTypeId == null) return false;
+            // The bottom band starts at screen y 0. BandHeight is 0 when it is folded, and then
+            // only the toggle corner below blocks.
+            if (screen.y < BandHeight * uiScale) return true;
             // The folded band's toggle square plus 8 pixels of margin, in the bottom-left corner.
             return screen.y < (BandToggleSide + 8f) * uiScale && screen.x < (BandToggleSide + 8f) * uiScale;
         }
@@ -1012,11 +1013,11 @@ namespace OBDALIA.Game
             Vector2 mouse = Event.current.mousePosition;
             if (_flyout.width > 0f && _flyout.Contains(mouse)) return true;
             if (_paletteBounds.width > 0f && _paletteBounds.Contains(mouse)) return true;
+            if (TableLevel == null && InspectedTypeId == null) return false;
             float bandHeight = BandHeight;
             // GUI y grows downward, so the bottom band is the region past VirtualHeight -
             // bandHeight.
             if (bandHeight > 0f && mouse.y > VirtualHeight - bandHeight) return true;
-            if (TableLevel == null && InspectedTypeId == null) return false;
             return mouse.y > VirtualHeight - BandToggleSide - 8f && mouse.x < BandToggleSide + 8f;
         }
 
