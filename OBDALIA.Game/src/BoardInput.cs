@@ -401,7 +401,7 @@ namespace OBDALIA.Game
             int at;
             // Excludes the start component's wires so the drag does not split a wire running from
             // the pin it started on.
-            if (View.TryPickWireSegment(release, 1.33f, out crossing, out at, _wireFrom.ComponentId))
+            if (View.TryPickWireSegment(release, BoardTheme.PinTouchRadius, out crossing, out at, _wireFrom.ComponentId))
             {
                 View.TryConnect(_wireFrom, View.SplitWireAtPosition(crossing, at, release));
                 return;
@@ -453,7 +453,7 @@ namespace OBDALIA.Game
             if (component != null) return _selection.Contains(component);
             Wire wire;
             int joint;
-            return View.TryPickWaypoint(world, 1.33f, out wire, out joint) && _selection.Contains(wire, joint);
+            return View.TryPickWaypoint(world, BoardTheme.PinTouchRadius, out wire, out joint) && _selection.Contains(wire, joint);
         }
 
         private void MoveSelectionToPointer()
@@ -737,13 +737,13 @@ namespace OBDALIA.Game
         {
             get
             {
-                if (BoardCam == null || BoardCam.Cam == null) return 1.33f;
+                if (BoardCam == null || BoardCam.Cam == null) return BoardTheme.PinTouchRadius;
                 // An orthographic camera's size is half the visible height in world units. For
                 // example, a size of 10 on 1000 pixels is 0.02 units per pixel, so 4 mm at 160 px
                 // per mm-ish density is converted the same way. The 1.33 floor keeps the radius
                 // from shrinking below the waypoint pick radius when zoomed in.
                 float worldPerPixel = BoardCam.Cam.orthographicSize * 2f / Screen.height;
-                return Mathf.Max(ScreenMetrics.Millimetres(WireTouchMillimetres) * worldPerPixel, 1.33f);
+                return Mathf.Max(ScreenMetrics.Millimetres(WireTouchMillimetres) * worldPerPixel, BoardTheme.PinTouchRadius);
             }
         }
 
@@ -754,7 +754,7 @@ namespace OBDALIA.Game
             int joint;
             // Deletion order is waypoint, then component, then wire. A failed component removal
             // falls through to the wire test.
-            if (View.TryPickWaypoint(world, 1.33f, out station, out joint)) { View.RemoveWaypoint(station, joint); return; }
+            if (View.TryPickWaypoint(world, BoardTheme.PinTouchRadius, out station, out joint)) { View.RemoveWaypoint(station, joint); return; }
 
             PlacedComponent component = View.PickComponent(world);
             if (component != null && View.Remove(component)) return;
@@ -907,9 +907,9 @@ namespace OBDALIA.Game
                 // The ghost uses the anchor's width so the preview matches the wire the next tap
                 // will lay.
                 Color ghost = GhostColor(_hasChainAnchor ? View.WidthOfPin(_chainAnchor) : 1);
-                View.OverlayBuilder.AddDisc(cursor, 0.55f, ghost, 18);
+                View.OverlayBuilder.AddDisc(cursor, BoardTheme.JunctionRadius, ghost, 18);
                 Vector2 anchor;
-                if (_hasChainAnchor && View.TryPinWorld(_chainAnchor, out anchor)) View.OverlayBuilder.AddCappedLine(anchor, cursor, 0.4f, ghost);
+                if (_hasChainAnchor && View.TryPinWorld(_chainAnchor, out anchor)) View.OverlayBuilder.AddCappedLine(anchor, cursor, BoardTheme.WireWidth, ghost);
             }
             else if (_routing)
             {
@@ -920,13 +920,13 @@ namespace OBDALIA.Game
                     for (int i = 0; i < _routePoints.Count; i++)
                     {
                         Vector2 point = CircuitView.ToWorld(_routePoints[i]);
-                        View.OverlayBuilder.AddCappedLine(previous, point, 0.4f, ghost);
-                        View.OverlayBuilder.AddDisc(point, 0.41f, ghost, 14);
+                        View.OverlayBuilder.AddCappedLine(previous, point, BoardTheme.WireWidth, ghost);
+                        View.OverlayBuilder.AddDisc(point, BoardTheme.WaypointRadius, ghost, 14);
                         previous = point;
                     }
                     Vector2 cursor = CircuitView.ToWorld(CircuitView.Snap(_pointerWorld));
-                    View.OverlayBuilder.AddCappedLine(previous, cursor, 0.4f, ghost);
-                    View.OverlayBuilder.AddDisc(cursor, 0.41f, ghost, 14);
+                    View.OverlayBuilder.AddCappedLine(previous, cursor, BoardTheme.WireWidth, ghost);
+                    View.OverlayBuilder.AddDisc(cursor, BoardTheme.WaypointRadius, ghost, 14);
                 }
             }
             else
@@ -949,8 +949,8 @@ namespace OBDALIA.Game
                         end = pinWorld;
                         onPin = true;
                     }
-                    View.OverlayBuilder.AddCappedLine(start, end, 0.4f, ghost);
-                    if (!onPin) View.OverlayBuilder.AddDisc(end, 0.55f, ghost, 18);
+                    View.OverlayBuilder.AddCappedLine(start, end, BoardTheme.WireWidth, ghost);
+                    if (!onPin) View.OverlayBuilder.AddDisc(end, BoardTheme.JunctionRadius, ghost, 18);
                 }
             }
             View.EndOverlay();
@@ -2031,7 +2031,7 @@ namespace OBDALIA.Game
 
             // Pins win over waypoints and waypoints over component bodies. A press near a pin on a
             // component's edge wires rather than drags.
-            if (View.TryPickWaypoint(_pointerWorld, 1.33f, out _draggedWire, out _draggedPointIndex))
+            if (View.TryPickWaypoint(_pointerWorld, BoardTheme.PinTouchRadius, out _draggedWire, out _draggedPointIndex))
             {
                 _mode = Mode.DraggingWaypoint;
                 return;

@@ -463,11 +463,11 @@ namespace OBDALIA.Game
             Vector2 kernel = ComponentLayout.LocalToWorld(type, placed, GateShapes.Kernel(kind, bodyWidth, bodyHeight));
             into.AddPolygon(outline, kernel, fill);
             // The body outline is closed and 0.24 wide, while the second arc below is left open.
-            into.AddPolyline(outline, 0.24f, border, true);
+            into.AddPolyline(outline, BoardTheme.BorderWidth, border, true);
 
             if (!GateShapes.HasSecondArc(kind)) return;
             var second = ToWorld(GateShapes.SecondArc(kind, bodyWidth, bodyHeight), type, placed);
-            into.AddPolyline(second, 0.24f, border, false);
+            into.AddPolyline(second, BoardTheme.BorderWidth, border, false);
         }
 
         /// <summary>Draws a component's body: a gate symbol, or a rounded rectangle.</summary>
@@ -477,7 +477,7 @@ namespace OBDALIA.Game
             var rect = ComponentLayout.Body(type, placed);
             float radius = BoardTheme.BodyCornerRadius(rect);
             into.AddRoundedRect(rect, radius, Fade(BodyColorOf(type, placed), alpha));
-            into.AddRoundedOutline(rect, radius, 0.24f,
+            into.AddRoundedOutline(rect, radius, BoardTheme.BorderWidth,
                 Fade(placed.Locked ? BoardTheme.LockedBorder : BoardTheme.BodyBorder, alpha));
         }
 
@@ -487,7 +487,7 @@ namespace OBDALIA.Game
             // A lit lever's fill is the signal colour scaled by 0.55 in every channel, alpha
             // included.
             if (type != null && type.IsPrimitive && type.Primitive == PrimitiveKind.InputPort
-                && placed.Value != 0) return BoardTheme.SignalOn * TaperedLabelShare;
+                && placed.Value != 0) return BoardTheme.SignalOn * 0.55f;
             return BoardTheme.BodyColor(type);
         }
 
@@ -504,7 +504,7 @@ namespace OBDALIA.Game
             if (ComponentLayout.IsJunction(type))
             {
                 // This uses the same 0.55 outer radius as a placed junction.
-                _overlayBuilder.AddDisc(new Vector2(placed.X, placed.Y), TaperedLabelShare,
+                _overlayBuilder.AddDisc(new Vector2(placed.X, placed.Y), BoardTheme.JunctionRadius,
                     Fade(BoardTheme.BodyBorder, alpha), 18);
                 return;
             }
@@ -524,7 +524,7 @@ namespace OBDALIA.Game
             into.AddDisc(centre, radius, border, 20);
             // The inner disc is smaller by the 0.24 outline width, which leaves a border ring. Max
             // keeps its radius positive when the bubble radius is 0.24 or less.
-            into.AddDisc(centre, Mathf.Max(0.01f, radius - 0.24f), Fade(BodyColorOf(type, placed), alpha), 20);
+            into.AddDisc(centre, Mathf.Max(0.01f, radius - BoardTheme.BorderWidth), Fade(BodyColorOf(type, placed), alpha), 20);
         }
 
         List<Vector2> ToWorld(List<Vector2> local, ComponentType type, PlacedComponent placed)
@@ -539,7 +539,7 @@ namespace OBDALIA.Game
         {
             var centre = new Vector2(placed.X, placed.Y);
             // A 0.55 border disc under a 0.341 signal disc leaves a ring about 0.21 wide.
-            _componentBuilder.AddDisc(centre, TaperedLabelShare, BoardTheme.BodyBorder, 18);
+            _componentBuilder.AddDisc(centre, BoardTheme.JunctionRadius, BoardTheme.BodyBorder, 18);
             _componentBuilder.AddDisc(centre, 0.341f, SignalOrError(new PinRef(placed.Id, 0, false)), 18);
         }
 
@@ -568,7 +568,7 @@ namespace OBDALIA.Game
             {
                 var pin = new PinRef(placed.Id, i, outputs);
                 var center = ComponentLayout.PinPosition(type, placed, i, outputs);
-                _componentBuilder.AddDisc(center, 0.6f, PinColor(pin), 16);
+                _componentBuilder.AddDisc(center, BoardTheme.PinRadius, PinColor(pin), 16);
             }
         }
 
@@ -604,7 +604,7 @@ namespace OBDALIA.Game
                     var next = ToWorld(wire.Points[i]);
                     AddRoutedLine(here, next, obstacles, color);
                     // A disc at every waypoint fills the corner where two strokes meet.
-                    _wireBuilder.AddDisc(next, 0.41f, color, 14);
+                    _wireBuilder.AddDisc(next, BoardTheme.WaypointRadius, color, 14);
                     here = next;
                 }
                 AddRoutedLine(here, to, obstacles, color);
@@ -621,10 +621,10 @@ namespace OBDALIA.Game
             var here = from;
             for (int i = 0; i < _detour.Count; i++)
             {
-                _wireBuilder.AddCappedLine(here, _detour[i], 0.4f, color);
+                _wireBuilder.AddCappedLine(here, _detour[i], BoardTheme.WireWidth, color);
                 here = _detour[i];
             }
-            _wireBuilder.AddCappedLine(here, to, 0.4f, color);
+            _wireBuilder.AddCappedLine(here, to, BoardTheme.WireWidth, color);
         }
 
         /// <summary>Collects every component body, padded by the contact tolerance, as a wire obstacle.</summary>
@@ -739,7 +739,7 @@ namespace OBDALIA.Game
             // Compared against squared distances, so this is a pick radius of about 1.33 units
             // (1.33 × 1.33 = 1.7689). Only a strictly greater distance is skipped, so on a tie the
             // pin found later in the scan wins.
-            float best = 1.7689002f;
+            float best = BoardTheme.PinTouchRadius * BoardTheme.PinTouchRadius;
             bool found = false;
             foreach (var placed in Design.Components)
             {
@@ -820,7 +820,7 @@ namespace OBDALIA.Game
                     var p = ToWorld(wire.Points[i]);
                     // This uses the same 0.41 half-size as the waypoint dot drawn in RebuildWires,
                     // and the whole dot must lie inside the box.
-                    float h = 0.41f;
+                    float h = BoardTheme.WaypointRadius;
                     if (Encloses(world, new Rect(p.x - h, p.y - h, h * 2f, h * 2f))) selection.Add(wire, i);
                 }
             }

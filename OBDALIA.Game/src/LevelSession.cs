@@ -170,7 +170,7 @@ namespace OBDALIA.Game
             var design = new CircuitDesign(level.Id, level.Name);
 
             // Ports on one side stack PortSpacing apart.
-            PlacePorts(design, level.Inputs, ComponentLibrary.IdOf(PrimitiveKind.InputPort), -16);
+            PlacePorts(design, level.Inputs, ComponentLibrary.IdOf(PrimitiveKind.InputPort), -PortColumnDistance);
             PlacePorts(design, level.Outputs, ComponentLibrary.IdOf(PrimitiveKind.OutputPort), PortColumnDistance);
 
             return design;
