@@ -69,7 +69,7 @@ namespace OBDALIA.Core
         public readonly List<SimNet> Nets = new List<SimNet>();
 
         /// <summary>
-        /// Keyed by port name, compared ordinally and case-sensitively. The values are net indexes.
+        /// Keyed by port name, compared ordinally and case-sensitively. The values are component indexes.
         /// </summary>
         public readonly Dictionary<string, int> InputPorts =
             new Dictionary<string, int>(StringComparer.Ordinal);

@@ -115,14 +115,14 @@ namespace OBDALIA.Core
             foreach (var p in expected)
             {
                 expectedNames.Add(p.Name);
-                if (!actual.TryGetValue(p.Name, out var componentId))
+                if (!actual.TryGetValue(p.Name, out var componentIndex))
                 {
                     report.Problems.Add(noun + " manquante : « " + p.Name + " »");
                     continue;
                 }
                 // Width is read from the compiled component that the port name maps to, not from
                 // the design.
-                int width = compiled.Components[componentId].Width;
+                int width = compiled.Components[componentIndex].Width;
                 if (width != p.Width)
                     report.Problems.Add(definite + " « " + p.Name + " » doit faire " + Bits(p.Width)
                         + ", elle en fait " + Bits(width) + ".");

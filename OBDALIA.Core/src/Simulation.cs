@@ -86,15 +86,15 @@ namespace OBDALIA.Core
 
         public void SetInput(string portName, ulong value)
         {
-            int componentId;
-            if (!_circuit.InputPorts.TryGetValue(portName, out componentId))
+            int componentIndex;
+            if (!_circuit.InputPorts.TryGetValue(portName, out componentIndex))
                 throw new ArgumentException("Port d'entrée inconnu : « " + portName + " »", "portName");
 
-            var comp = _circuit.Components[componentId];
+            var comp = _circuit.Components[componentIndex];
             // The value is cut to the port width. For example, 5 on a 2-bit port becomes 1.
-            _state[componentId] = Signal.Truncate(value, comp.Width);
+            _state[componentIndex] = Signal.Truncate(value, comp.Width);
             // Nothing propagates until the next Settle or Tick.
-            Enqueue(componentId);
+            Enqueue(componentIndex);
         }
 
         public void SetInput(string portName, bool value)
@@ -104,11 +104,11 @@ namespace OBDALIA.Core
 
         public ulong GetOutput(string portName)
         {
-            int componentId;
-            if (!_circuit.OutputPorts.TryGetValue(portName, out componentId))
+            int componentIndex;
+            if (!_circuit.OutputPorts.TryGetValue(portName, out componentIndex))
                 throw new ArgumentException("Port de sortie inconnu : « " + portName + " »", "portName");
 
-            var comp = _circuit.Components[componentId];
+            var comp = _circuit.Components[componentIndex];
             // An output port reads its single input net. An unconnected net reads as 0.
             return ReadNet(comp.InputNets[0]);
         }
@@ -298,16 +298,16 @@ namespace OBDALIA.Core
                 case PrimitiveKind.Junction:
                     break;   // rien à pousser
                 case PrimitiveKind.Splitter:
-                    ulong abus = In(comp, 0);
+                    ulong bus = In(comp, 0);
                     for (int i = 0; i < comp.OutputNets.Length; i++)
-                        Drive(comp, i, (abus >> i) & 1UL, 1);
+                        Drive(comp, i, (bus >> i) & 1UL, 1);
                     break;
                 case PrimitiveKind.Maker:
-                    ulong rassemble = 0UL;
+                    ulong gathered = 0UL;
                     for (int i = 0; i < comp.InputNets.Length; i++)
-                        rassemble |= (In(comp, i) & 1UL) << i;
+                        gathered |= (In(comp, i) & 1UL) << i;
                     // Tronqué sur la largeur du bus.
-                    Drive(comp, 0, rassemble, width);
+                    Drive(comp, 0, gathered, width);
                     break;
                 default:
                     throw new InvalidOperationException("Primitive non gérée : " + comp.Kind);

@@ -649,13 +649,13 @@ namespace OBDALIA.Game
                 CancelRouting();
                 return;
             }
-            Wire anywhere;
+            Wire waypointWire;
             int joint;
-            if (View.TryPickWaypoint(SnappedPointerWorld, ConnectTolerance, out anywhere, out joint))
+            if (View.TryPickWaypoint(SnappedPointerWorld, ConnectTolerance, out waypointWire, out joint))
             {
                 // Ending on an existing bend splits that wire there and joins the new one to the
                 // split node.
-                PinRef node = View.SplitWireAtWaypoint(anywhere, joint);
+                PinRef node = View.SplitWireAtWaypoint(waypointWire, joint);
                 View.TryConnect(_routeFrom, node, _routePoints);
                 CancelRouting();
                 return;
@@ -750,11 +750,11 @@ namespace OBDALIA.Game
         private void DeleteUnder(Vector2 world)
         {
             _selected = null;
-            Wire station;
+            Wire waypointWire;
             int joint;
             // Deletion order is waypoint, then component, then wire. A failed component removal
             // falls through to the wire test.
-            if (View.TryPickWaypoint(world, BoardTheme.PinTouchRadius, out station, out joint)) { View.RemoveWaypoint(station, joint); return; }
+            if (View.TryPickWaypoint(world, BoardTheme.PinTouchRadius, out waypointWire, out joint)) { View.RemoveWaypoint(waypointWire, joint); return; }
 
             PlacedComponent component = View.PickComponent(world);
             if (component != null && View.Remove(component)) return;
