@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 
 namespace OBDALIA.Core
@@ -898,22 +897,22 @@ namespace OBDALIA.Core
             // Free-running : with jump at 0 the address steps on, whatever
             // the target says.
             level.Cases.Add(new LevelCase(new[] { 0UL, 0UL }, new[] { 1UL }));
-            level.Cases.Add(new LevelCase(new UInt64[] { 0UL, 0UL }, new[] { 2UL }));
+            level.Cases.Add(new LevelCase(new[] { 0UL, 0UL }, new[] { 2UL }));
             level.Cases.Add(new LevelCase(new[] { 0UL, 7UL }, new[] { 3UL }));
 
             // Taken jumps, wherever they point.
             level.Cases.Add(new LevelCase(new[] { 1UL, 100UL }, new[] { 100UL }));
-            level.Cases.Add(new LevelCase(new UInt64[] { 0UL, 0UL }, new[] { 101UL }));
-            level.Cases.Add(new LevelCase(new UInt64[] { 0UL, 0UL }, new[] { 102UL }));
+            level.Cases.Add(new LevelCase(new[] { 0UL, 0UL }, new[] { 101UL }));
+            level.Cases.Add(new LevelCase(new[] { 0UL, 0UL }, new[] { 102UL }));
 
             // The ceiling of the byte : 255 wraps round to 0.
             level.Cases.Add(new LevelCase(new[] { 1UL, 255UL }, new[] { 255UL }));
             // The count wraps from 255 to 0, so the next step gives 1.
-            level.Cases.Add(new LevelCase(new UInt64[] { 0UL, 0UL }, new UInt64[] { 0UL }));
-            level.Cases.Add(new LevelCase(new UInt64[] { 0UL, 0UL }, new[] { 1UL }));
+            level.Cases.Add(new LevelCase(new[] { 0UL, 0UL }, new[] { 0UL }));
+            level.Cases.Add(new LevelCase(new[] { 0UL, 0UL }, new[] { 1UL }));
 
             // A jump back to zero.
-            level.Cases.Add(new LevelCase(new[] { 1UL, 0UL }, new UInt64[] { 0UL }));
+            level.Cases.Add(new LevelCase(new[] { 1UL, 0UL }, new[] { 0UL }));
             return level;
         }
 

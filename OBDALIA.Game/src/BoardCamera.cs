@@ -24,7 +24,7 @@ namespace OBDALIA.Game
         {
             // The depth is the camera's distance to the z = 0 plane, so the point lands on the
             // board plane.
-            return (Vector2)Cam.ScreenToWorldPoint(new Vector3(screen.x, screen.y, -Cam.transform.position.z));
+            return Cam.ScreenToWorldPoint(new Vector3(screen.x, screen.y, -Cam.transform.position.z));
         }
 
         /// <summary>

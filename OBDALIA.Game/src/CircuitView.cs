@@ -613,7 +613,7 @@ namespace OBDALIA.Game
         }
 
         /// <summary>Strokes one wire segment, detouring around the given bodies.</summary>
-        void AddRoutedLine(Vector2 from, Vector2 to, System.Collections.Generic.IList<Rect> obstacles, Color color)
+        void AddRoutedLine(Vector2 from, Vector2 to, IList<Rect> obstacles, Color color)
         {
             // Detour fills the shared _detour buffer with only the corners between from and to.
             // The two ends are supplied here.
@@ -649,7 +649,7 @@ namespace OBDALIA.Game
         }
 
         /// <summary>The obstacles a wire must avoid: every body but the two it connects.</summary>
-        System.Collections.Generic.IList<Rect> ObstaclesExcept(int first, int second)
+        IList<Rect> ObstaclesExcept(int first, int second)
         {
             _obstaclesForWire.Clear();
             for (int i = 0; i < _obstacleOwners.Count; i++)
@@ -664,17 +664,17 @@ namespace OBDALIA.Game
         /// These are scratch buffers reused across calls; each call that fills one overwrites what
         /// it held.
         /// </summary>
-        readonly System.Collections.Generic.List<Vector2> _detour = new System.Collections.Generic.List<Vector2>();
-        readonly System.Collections.Generic.List<int> _obstacleOwners = new System.Collections.Generic.List<int>();
-        readonly System.Collections.Generic.List<Rect> _obstacleBodies = new System.Collections.Generic.List<Rect>();
-        readonly System.Collections.Generic.List<Rect> _obstaclesForWire = new System.Collections.Generic.List<Rect>();
+        readonly List<Vector2> _detour = new List<Vector2>();
+        readonly List<int> _obstacleOwners = new List<int>();
+        readonly List<Rect> _obstacleBodies = new List<Rect>();
+        readonly List<Rect> _obstaclesForWire = new List<Rect>();
 
         /// <summary>Compile errors of the current design, for the HUD.</summary>
-        public System.Collections.Generic.List<CompileError> Errors
+        public List<CompileError> Errors
         {
             // With nothing compiled, a fresh empty list is returned each time; otherwise this is
             // the compiler's own list.
-            get { return Compiled == null ? new System.Collections.Generic.List<CompileError>() : Compiled.Errors; }
+            get { return Compiled == null ? new List<CompileError>() : Compiled.Errors; }
         }
 
         // ---- Player editing: rotate, place, remove, connect ----
@@ -844,13 +844,13 @@ namespace OBDALIA.Game
         public bool DeleteSelection(BoardSelection selection)
         {
             if (selection == null || selection.IsEmpty) return false;
-            var points = new System.Collections.Generic.Dictionary<Wire, System.Collections.Generic.List<int>>();
+            var points = new Dictionary<Wire, List<int>>();
             foreach (var waypoint in selection.Waypoints)
             {
-                System.Collections.Generic.List<int> indices;
+                List<int> indices;
                 if (!points.TryGetValue(waypoint.Wire, out indices))
                 {
-                    indices = new System.Collections.Generic.List<int>();
+                    indices = new List<int>();
                     points[waypoint.Wire] = indices;
                 }
                 indices.Add(waypoint.Index);
