@@ -6,7 +6,7 @@ namespace OBDALIA.Core
     /// The catalogue of every level the game ships with, in the order
     /// they are taught.
     ///
-    /// It is a catalogue and not five files because of §2.3 : several
+    /// It is a catalogue and not five files because several
     /// levels are the same kind of circuit at a different width — an
     /// 8-bit NOT is not a new idea over a 1-bit NOT, it is the same
     /// truth table, built word by word. Writing that out five times

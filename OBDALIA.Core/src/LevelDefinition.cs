@@ -54,8 +54,8 @@ namespace OBDALIA.Core
         /// Component types the level forbids.
         ///
         /// A level that forbids something is a level testing whether the
-        /// player can solve it without using it : that is the secondary
-        /// objective of §6.2.
+        /// player can solve it without using it : that is its secondary
+        /// objective.
         /// </summary>
         public List<string> ForbiddenTypeIds = new List<string>();
 
@@ -65,7 +65,7 @@ namespace OBDALIA.Core
         /// <summary>
         /// Whether the circuit is a memory : the expected outputs then
         /// depend on the order the cases were applied in, not only on the
-        /// inputs (§2.2).
+        /// inputs.
         /// </summary>
         public bool Sequential;
 
