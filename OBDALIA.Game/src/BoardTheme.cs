@@ -128,8 +128,7 @@ namespace OBDALIA.Game
         /// </summary>
         static BoardTheme()
         {
-            // The bus inputs and bus outputs of the same width share a tint, and any primitive
-            // missing from this table falls back to Body in BodyColor.
+            // Any primitive missing from this table falls back to Body in BodyColor.
             var night = new Palette
             {
                 Id = "nuit",
